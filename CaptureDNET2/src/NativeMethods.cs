@@ -1,0 +1,7 @@
+namespace Capture.DNET2
+{
+    public static class NativeMethods
+    {
+        public const int ERROR_SUCCESS = 0;
+    }
+}
