@@ -1,0 +1,146 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Capture.DNET2;
+using FirefoxCapture;
+using MagnetoWebSockets;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    public class FirefoxCaptureTests : IClassFixture<BrowserFixture>
+    {
+        readonly BrowserFixture browser;
+        readonly IntPtr window = (IntPtr)BrowserFixture.Window;
+
+        public FirefoxCaptureTests(BrowserFixture browser)
+        {
+            this.browser = browser;
+        }
+
+        [Fact]
+        public void WindowCheck_OnlyTheBrowsersOwnMozillaWindow()
+        {
+            File.AppendAllText(browser.Table, "77 " + browser.Browser.Id + " Edit 0 0 1 1 0 0\n78 " + browser.Browser.Id + " MozillaDialogClass 0 0 1 1 0 0\n");
+
+            Assert.True(browser.Module.IsNETControl(window));
+            Assert.False(browser.Module.IsNETControl((IntPtr)77));
+            Assert.False(browser.Module.IsNETControl((IntPtr)78));
+        }
+
+        [Fact]
+        public void WindowCapture_SnapshotXmlAndTheConfigurationTheBrowserSendsBack()
+        {
+            CaptureConfiguration configuration = new CaptureConfiguration("4242:name\tSetText\tBob\tSTRING");
+            IntPtr configurationHandle = Marshal.GetIUnknownForObject(configuration);
+            CaptureElement element = null;
+            ComStream stream = new ComStream();
+
+            Assert.Equal(0, browser.Module.CreateCaptureElement(window, configurationHandle, ref element));
+            Assert.Equal(0, element.CollectInformation(configurationHandle));
+            element.WriteObject(stream.Handle);
+
+            Assert.Equal("<Window ControlID=\"4242\" Title=\"Order\"><Control ControlID=\"4242:order\" Tag=\"form\" Value=\"\" /><Control ControlID=\"4242:name\" Tag=\"input\" Value=\"Bob\" />"
+                + "<Control ControlID=\"4242:count\" Tag=\"input\" Value=\"2\" /><Control ControlID=\"4242:search\" Tag=\"form\" Value=\"\" /><Control ControlID=\"4242:query\" Tag=\"input\" Value=\"\" /></Window>", stream.Text);
+            Assert.Equal("4242:name\tNoOp\tSetText\tSTRING", configuration.Text);
+        }
+
+        [Fact]
+        public void ControlHtml_OfTheControlAskedFor_NothingForAnotherWindowOrAnEmptyAnswer()
+        {
+            ComStream stream = new ComStream();
+
+            Assert.Equal(0, browser.Module.WriteControlHTML(window, stream.Handle, "4242:count"));
+            Assert.Equal(0, browser.Module.WriteControlHTML(window, stream.Handle, "999:count"));
+            Assert.Equal(WebSocketRequest<ExtractHTMLRequestResponse>.ERROR_TIMEOUT, browser.Module.WriteControlHTML(window, stream.Handle, "4242:missing"));
+
+            Assert.Equal("<input id=\"count\" name=\"count\" value=\"2\" xmlns=\"http://www.w3.org/1999/xhtml\" />", stream.Text);
+        }
+
+        [Fact]
+        public void LoadTestRecording_EachCallReachesTheBrowser()
+        {
+            Assert.Equal(0, browser.Module.StartLoadTestRecord());
+            Assert.Equal(0, browser.Module.SuspendLoadTestRecord());
+            Assert.Equal(0, browser.Module.ResumeLoadTestRecord());
+            Assert.Equal(0, browser.Module.StopLoadTestRecord());
+
+            BrowserFixture.WaitFor(() => { lock (browser.BrowserOutput) return browser.BrowserOutput.Contains("recording Stop"); });
+            lock (browser.BrowserOutput)
+            {
+                Assert.Equal(new[] { "recording Start", "recording Suspend", "recording Resume", "recording Stop" }, browser.BrowserOutput.Where(line => line != null && line.StartsWith("recording")));
+            }
+        }
+
+        [Fact]
+        public void Stop_EndsARequestThatWaitsForABrowserThatDoesNotAnswer()
+        {
+            using (MagnetoServer<FirefoxCaptureModuleConnection> server = BrowserFixture.StartServer(out int port))
+            using (ScriptedBrowser silent = new ScriptedBrowser(port, request => null))
+            {
+                BrowserFixture.WaitFor(() => server.Connections.Count == 1);
+                FirefoxCaptureModule module = new FirefoxCaptureModule(BrowserFixture.Bin, server);
+                int result = 0;
+                Thread request = new Thread(() => result = module.StartLoadTestRecord());
+                Stopwatch elapsed = Stopwatch.StartNew();
+                request.Start();
+                BrowserFixture.WaitFor(() => silent.Requests == 1);
+
+                FirefoxCaptureServer.SignalStopProcessingEvent();
+
+                Assert.True(request.Join(1000));
+                Assert.True(elapsed.ElapsedMilliseconds < FirefoxConstants.WebSocketSingleConnectionTimeout);
+                Assert.Equal(LoadTestRecordRequest.ERROR_CANCELLED, result);
+            }
+        }
+
+        [Fact]
+        public void Requests_TimeOutPerConnectionAndInAll_AndTakeOnlyAnswersToTheirAction()
+        {
+            using (MagnetoServer<FirefoxCaptureModuleConnection> server = BrowserFixture.StartServer(out int port))
+            {
+                ManualResetEvent never = new ManualResetEvent(false);
+                Assert.Equal(LoadTestRecordRequest.ERROR_NOT_CONNECTED, LoadTestRecordRequest.Send(server, never, LoadTestMessage.Start));
+
+                ScriptedBrowser[] browsers = Enumerable.Range(0, 6).Select(i => new ScriptedBrowser(port, request => i == 5 ? "{\"action\":\"LoadTestRecord\",\"errorCode\":7}" : "{\"action\":\"Snapshot\",\"errorCode\":0}")).ToArray();
+                BrowserFixture.WaitFor(() => server.Connections.Count == 6);
+                Stopwatch elapsed = Stopwatch.StartNew();
+
+                Assert.Equal(LoadTestRecordRequest.ERROR_TIMEOUT, LoadTestRecordRequest.Send(server, never, LoadTestMessage.Start));
+
+                Assert.InRange(elapsed.ElapsedMilliseconds, FirefoxConstants.WebSocketAllConnectionsTimeout - 100, FirefoxConstants.WebSocketAllConnectionsTimeout + 1000);
+                Assert.Equal(new[] { 1, 1, 1, 1, 1, 0 }, browsers.Select(b => b.Requests));
+                browsers[0].Dispose();
+                BrowserFixture.WaitFor(() => server.Connections.Count == 5);
+                Assert.Equal(7, LoadTestRecordRequest.Send(server, never, LoadTestMessage.Stop));
+                foreach (ScriptedBrowser b in browsers.Skip(1)) b.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ServerStart_ReportsATakenPortAs1331()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Alrelia Software\QA Wizard Pro"))
+            {
+                key.SetValue("FirefoxPort", ((IPEndPoint)taken.LocalEndpoint).Port);
+            }
+            try
+            {
+                Assert.Equal(-1331, new FirefoxCaptureServer(Process.GetCurrentProcess().Id).Start());
+            }
+            finally
+            {
+                taken.Stop();
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Alrelia Software");
+            }
+        }
+    }
+}
