@@ -6,6 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Capture.DNET2;
+using OopCaptureIpc;
 using Microsoft.Win32.SafeHandles;
 using Xunit;
 

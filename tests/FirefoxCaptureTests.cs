@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Capture.DNET2;
+using OopCaptureIpc;
 using FirefoxCapture;
 using MagnetoWebSockets;
 using Microsoft.Win32;
@@ -64,9 +65,21 @@ namespace Tests
         }
 
         [Fact]
-        public void LoadTestRecording_EachCallReachesTheBrowser()
+        public void LoadTestRecording_EachCallReachesTheBrowser_CallbacksReachTheIpc()
         {
-            Assert.Equal(0, browser.Module.StartLoadTestRecord());
+            StringWriter ipcOutput = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(ipcOutput));
+            try
+            {
+                Assert.Equal(0, browser.Module.StartLoadTestRecord());
+                BrowserFixture.WaitFor(() => ipcOutput.ToString().Contains("LoadTestPostDataCallback order name="));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("LoadTestActivityCallback <Activity Url=\"Order\" />", ipcOutput.ToString());
             Assert.Equal(0, browser.Module.SuspendLoadTestRecord());
             Assert.Equal(0, browser.Module.ResumeLoadTestRecord());
             Assert.Equal(0, browser.Module.StopLoadTestRecord());

@@ -406,7 +406,12 @@ namespace FirefoxCapture
                             }
                         else
                             {
-                            process.WaitForExit();
+                            // Mono's WaitForExit returns at once for a process that is not its
+                            // child, so the exit is also polled.
+                            while ((process.WaitForExit(500) == false) && (process.HasExited == false))
+                                {
+                                Thread.Sleep(500);
+                                }
                             mainAppExitedEvent.Set();
                             }
                         }

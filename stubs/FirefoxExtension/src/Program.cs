@@ -1,7 +1,8 @@
 // Stand-in for the browser with the capture extension (it also stands in for chrome.exe).
 // Usage: FirefoxExtension <port> <page.xhtml> <window handle> [browser arguments, ignored]
 // Adds its MozillaWindowClass window to the window table (WIN32_WINDOWS, see stubs/win32), connects
-// to ws://localhost:<port>/FirefoxCapture with its process id, and answers IsXULWindow, Snapshot,
+// (again whenever it is not connected) to ws://localhost:<port>/FirefoxCapture with its process id,
+// and answers IsXULWindow, Snapshot,
 // ExtractHTML and LoadTestRecord from the page. The page's control ids are "<window>:<element id>".
 // A SetText command of the capture configuration sets that control's value and becomes NoOp.
 // While recording it sends an activity callback for the page and a post-data callback for each
@@ -40,27 +41,30 @@ namespace FirefoxExtension
         static XDocument page;
         static string window;
 
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             page = XDocument.Load(args[1]);
             window = args[2];
             int processId = Process.GetCurrentProcess().Id;
             File.AppendAllText(Environment.GetEnvironmentVariable("WIN32_WINDOWS"), window + " " + processId + " MozillaWindowClass 0 0 1024 768 1 0\n");
-            using (WebSocket socket = new WebSocket("ws://localhost:" + args[0] + "/FirefoxCapture?processId=" + processId))
+            while (true)
             {
-                socket.OnMessage += (sender, e) => socket.Send(ToJson(Answer(socket, FromJson(e.Data))));
-                while (socket.ReadyState != WebSocketState.Open)
+                using (WebSocket socket = new WebSocket("ws://localhost:" + args[0] + "/FirefoxCapture?processId=" + processId))
                 {
-                    Thread.Sleep(200);
+                    socket.Log.Output = (data, path) => { };
+                    socket.OnMessage += (sender, e) => socket.Send(ToJson(Answer(socket, FromJson(e.Data))));
                     socket.Connect();
+                    if (socket.ReadyState == WebSocketState.Open)
+                    {
+                        Console.WriteLine("connected");
+                    }
+                    while (socket.ReadyState == WebSocketState.Open)
+                    {
+                        Thread.Sleep(200);
+                    }
                 }
-                Console.WriteLine("connected");
-                while (socket.ReadyState == WebSocketState.Open)
-                {
-                    Thread.Sleep(200);
-                }
+                Thread.Sleep(500);
             }
-            return 0;
         }
 
         static Message Answer(WebSocket socket, Message request)

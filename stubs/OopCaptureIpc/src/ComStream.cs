@@ -1,14 +1,15 @@
+// Part of the stand-in for the main application (see MainApplication.cs).
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 
-namespace Tests
+namespace OopCaptureIpc
 {
     /// <summary>
     /// A COM IStream over memory, handed to the capture code as an IUnknown pointer as the main
-    /// application does.
+    /// application hands its streams.
     /// </summary>
     public class ComStream : IStream
     {
