@@ -88,5 +88,21 @@ namespace Tests
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Alrelia Software");
             }
         }
+
+        [Fact]
+        public void DebugForm_SendRequestWithNoBrowserConnected_PutsTheErrorCodeIntoTheConsole()
+        {
+            using (FirefoxCaptureForm form = new FirefoxCaptureForm())
+            {
+                form.Show();
+                System.Windows.Forms.TextBox console = (System.Windows.Forms.TextBox)typeof(FirefoxCaptureForm).GetField("textBoxConsole", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                console.Text = "earlier output";
+
+                typeof(FirefoxCaptureForm).GetMethod("buttonSendRequest_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+
+                BrowserFixture.WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return console.Text.Length > 0; });
+                Assert.Equal("Error " + WebSocketRequest<SnapshotRequestResponse>.ERROR_NOT_CONNECTED, console.Text);
+            }
+        }
     }
 }

@@ -149,9 +149,21 @@ namespace FirefoxCapture
                     }
                 }
 
+            /// <summary>
+            /// Takes a snapshot of the browser window, the first top-level MozillaWindowClass
+            /// window, and puts its XML, or the error code, into the console.
+            /// </summary>
             private void Run()
                 {
-
+                IntPtr browserWindow = WindowHandleInfo.FindFirstChildWithWindowClass(IntPtr.Zero, "MozillaWindowClass");
+                string snapshotXML;
+                string serializedCapConfig = string.Empty;
+                int flashCode;
+                using (ManualResetEvent masterTimeoutEvent = new ManualResetEvent(false))
+                    {
+                    int result = SnapshotRequest.Send(this.wsServer, masterTimeoutEvent, browserWindow, out snapshotXML, ref serializedCapConfig, out flashCode, new List<WindowHandleInfo>());
+                    AddTextLine(this.console, result == NativeMethods.ERROR_SUCCESS ? snapshotXML : "Error " + result);
+                    }
                 }
 
             /// <summary>

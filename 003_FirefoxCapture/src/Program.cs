@@ -54,6 +54,11 @@ namespace FirefoxCapture
             {
                 FirefoxCaptureServer.SignalStopProcessingEvent();
             }
+            else if( args.Length == 0 )
+            {
+                // The debug form
+                System.Windows.Forms.Application.Run( new FirefoxCaptureForm() );
+            }
             return returnValue;
         }
     }
