@@ -36,6 +36,38 @@ namespace Capture.WPF4
 			{
 				wpfElement = new WPFCalendarItem(elementInfo);
 			}
+			else if (elementInfo.FrameworkElement is DatePicker)
+			{
+				wpfElement = new WPFDatePicker(elementInfo);
+			}
+			else if (elementInfo.FrameworkElement is DataGrid)
+			{
+				wpfElement = new WPFDataGrid(elementInfo);
+			}
+			else if (elementInfo.FrameworkElement is DataGridColumnHeader)
+			{
+				wpfElement = new WPFDataGridColumnHeader(elementInfo);
+			}
+			else if (elementInfo.FrameworkElement is DataGridRowHeader)
+			{
+				wpfElement = new WPFDataGridRowHeader(elementInfo);
+			}
+			else if (elementInfo.FrameworkElement is DataGridRow)
+			{
+				wpfElement = new WPFDataGridRow(elementInfo);
+			}
+			else if (elementInfo.FrameworkElement is DataGridCell)
+			{
+				wpfElement = new WPFDataGridCell(elementInfo);
+			}
+			else if (elementInfo.FrameworkElement is DataGridCellsPanel)
+			{
+				wpfElement = new WPFDataGridCellsPanel(elementInfo);
+			}
+			else if (elementInfo.FrameworkElement is DataGridDetailsPresenter)
+			{
+				wpfElement = new WPFDataGridDetailsPresenter(elementInfo);
+			}
 			else
 			{
 				wpfElement = base.CreateWPFElement(elementInfo);
