@@ -87,18 +87,18 @@ namespace FirefoxExtension
                         break;
                     }
                     response.captureConfiguration = PerformCommands((string)request.actionParams[1] ?? string.Empty);
-                    response.xml = new XElement("Window", new XAttribute("ControlID", window), new XAttribute("Title", page.Descendants().First(e => e.Name.LocalName == "title").Value),
-                        Controls().Select(e => new XElement("Control", new XAttribute("ControlID", window + ":" + (string)e.Attribute("id")), new XAttribute("Tag", e.Name.LocalName), new XAttribute("Value", (string)e.Attribute("value") ?? string.Empty)))).ToString(SaveOptions.DisableFormatting);
+                    response.xml = new XElement("Window", new XAttribute("ControlID", window), new XAttribute("Title", Title()),
+                        Controls().Select(e => new XElement("Control", new XAttribute("ControlID", ControlId(e)), new XAttribute("Tag", e.Name.LocalName), new XAttribute("Value", (string)e.Attribute("value") ?? string.Empty)))).ToString(SaveOptions.DisableFormatting);
                     break;
                 case "ExtractHTML":
-                    XElement control = Controls().FirstOrDefault(e => window + ":" + (string)e.Attribute("id") == (string)parameter);
+                    XElement control = Controls().FirstOrDefault(e => ControlId(e) == (string)parameter);
                     response.html = control == null ? string.Empty : control.ToString(SaveOptions.DisableFormatting);
                     break;
                 case "LoadTestRecord":
                     Console.WriteLine("recording " + parameter);
                     if ((string)parameter == "Start" || (string)parameter == "Resume")
                     {
-                        socket.Send(ToJson(new Message { action = "LoadTestActivityCallback", activityXML = "<Activity Url=\"" + page.Descendants().First(e => e.Name.LocalName == "title").Value + "\" />" }));
+                        socket.Send(ToJson(new Message { action = "LoadTestActivityCallback", activityXML = "<Activity Url=\"" + Title() + "\" />" }));
                         foreach (XElement form in page.Descendants().Where(e => e.Name.LocalName == "form" && (string)e.Attribute("method") == "post"))
                         {
                             string postData = string.Join("&", form.Descendants().Where(e => e.Attribute("name") != null).Select(e => (string)e.Attribute("name") + "=" + Uri.EscapeDataString((string)e.Attribute("value") ?? string.Empty)));
@@ -111,6 +111,16 @@ namespace FirefoxExtension
                     break;
             }
             return response;
+        }
+
+        static string Title()
+        {
+            return page.Descendants().First(e => e.Name.LocalName == "title").Value;
+        }
+
+        static string ControlId(XElement control)
+        {
+            return window + ":" + (string)control.Attribute("id");
         }
 
         static System.Collections.Generic.IEnumerable<XElement> Controls()
@@ -127,7 +137,7 @@ namespace FirefoxExtension
             return string.Join("\n", configuration.Split('\n').Select(line =>
             {
                 string[] fields = line.Split('\t');
-                XElement control = Controls().FirstOrDefault(e => window + ":" + (string)e.Attribute("id") == fields[0]);
+                XElement control = Controls().FirstOrDefault(e => ControlId(e) == fields[0]);
                 if (control == null || fields.Length < 3 || fields[1] != "SetText")
                 {
                     return line;
