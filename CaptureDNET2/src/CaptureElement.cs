@@ -65,10 +65,18 @@ namespace Capture.DNET2
             supportedControlCommands.Add(name);
         }
 
+        /// <summary>
+        /// The type that WriteObject writes: the class name, unless the element says otherwise.
+        /// </summary>
+        protected virtual string ElementType
+        {
+            get { return GetType().Name; }
+        }
+
         public virtual void WriteObject(IntPtr stream)
         {
             StringBuilder xml = new StringBuilder();
-            xml.AppendFormat("<Element Type=\"{0}\" ControlID=\"{1}\">", GetType().Name, SecurityElement.Escape(ControlID));
+            xml.AppendFormat("<Element Type=\"{0}\" ControlID=\"{1}\">", ElementType, SecurityElement.Escape(ControlID));
             foreach (CapturedProperty property in properties)
             {
                 xml.AppendFormat("<Property Name=\"{0}\" Hidden=\"{1}\">{2}</Property>", SecurityElement.Escape(property.Name), property.Hidden, SecurityElement.Escape(Convert.ToString(property.PropertyValue)));

@@ -46,6 +46,14 @@ namespace Capture.WPF3
 			return archetype;
 		}
 
+		/// <summary>
+		/// The main application sees a WPF element as its archetype.
+		/// </summary>
+		protected override string ElementType
+		{
+			get { return archetype; }
+		}
+
 		public List<WPFElement> ChildWPFElements
 		{
 			get { return ChildElements.Cast<WPFElement>().ToList(); }

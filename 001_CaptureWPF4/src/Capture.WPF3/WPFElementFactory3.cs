@@ -9,7 +9,7 @@ namespace Capture.WPF3
 	}
 
 	/// <summary>
-	/// Wraps the WPF 3 controls; anything else is a generic control.
+	/// Wraps the WPF 3 controls and text; anything else is a generic control.
 	/// </summary>
 	public class WPFElementFactory3 : IWPFElementFactory
 	{
@@ -28,6 +28,10 @@ namespace Capture.WPF3
 			else if (elementInfo.FrameworkElement is Selector)
 			{
 				wpfElement = new WPFSelector(elementInfo, "List");
+			}
+			else if (elementInfo.FrameworkElement is TextBlock || elementInfo.FrameworkElement is Label)
+			{
+				wpfElement = new WPFLabel(elementInfo);
 			}
 			else
 			{
