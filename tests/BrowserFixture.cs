@@ -45,12 +45,18 @@ namespace Tests
             WaitFor(() => Server.Connections.Count == 1);
         }
 
-        public static MagnetoServer<FirefoxCaptureModuleConnection> StartServer(out int port)
+        public static int FreePort()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            return port;
+        }
+
+        public static MagnetoServer<FirefoxCaptureModuleConnection> StartServer(out int port)
+        {
+            port = FreePort();
             MagnetoServer<FirefoxCaptureModuleConnection> server = new MagnetoServer<FirefoxCaptureModuleConnection>(false, port, FirefoxConstants.SNAPSHOT_WEBSOCKET_PATH, action => new FirefoxCaptureModuleConnection(action));
             server.Start();
             return server;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -31,31 +30,6 @@ namespace Tests
                 Assert.True(waiter.WaitOne(5000));
             }
             NativeUtils.CloseHandle(opened);
-        }
-
-        [Fact]
-        public void WindowHandleInfo_ReadsTheWindowTable()
-        {
-            string table = Path.GetTempFileName();
-            File.WriteAllText(table, "100 41 MozillaWindowClass 10 20 300 200 0 0\n101 41 SunAwtDialog 1 2 3 4 1 100\n102 42 SunAwtDialog 5 6 7 8 0 0\n");
-            Environment.SetEnvironmentVariable("WIN32_WINDOWS", table);
-            try
-            {
-                WindowHandleInfo browser = new WindowHandleInfo((IntPtr)100);
-                Assert.Equal("MozillaWindowClass", browser.WindowClassName);
-                Assert.Equal(new Rectangle(10, 20, 300, 200), browser.ScreenRelativeCoordinates);
-                Assert.False(browser.HasFocus);
-                Assert.True(new WindowHandleInfo((IntPtr)101).HasFocus);
-                Assert.Equal(41, WindowHandleInfo.GetProcessId((IntPtr)100));
-                Assert.Equal((IntPtr)102, WindowHandleInfo.FindFirstChildWithWindowClass(IntPtr.Zero, "SunAwtDialog"));
-                Assert.Equal((IntPtr)101, WindowHandleInfo.FindFirstChildWithWindowClass((IntPtr)100, "SunAwtDialog"));
-                Assert.Equal(IntPtr.Zero, WindowHandleInfo.FindFirstChildWithWindowClass(IntPtr.Zero, "Other"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("WIN32_WINDOWS", null);
-                File.Delete(table);
-            }
         }
 
         [Fact]

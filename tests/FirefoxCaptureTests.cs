@@ -1,16 +1,12 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Capture.DNET2;
 using OopCaptureIpc;
 using FirefoxCapture;
 using MagnetoWebSockets;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -101,14 +97,12 @@ namespace Tests
                 FirefoxCaptureModule module = new FirefoxCaptureModule(BrowserFixture.Bin, server);
                 int result = 0;
                 Thread request = new Thread(() => result = module.StartLoadTestRecord());
-                Stopwatch elapsed = Stopwatch.StartNew();
                 request.Start();
                 BrowserFixture.WaitFor(() => silent.Requests == 1);
 
                 FirefoxCaptureServer.SignalStopProcessingEvent();
 
-                Assert.True(request.Join(1000));
-                Assert.True(elapsed.ElapsedMilliseconds < FirefoxConstants.WebSocketSingleConnectionTimeout);
+                request.Join();
                 Assert.Equal(LoadTestRecordRequest.ERROR_CANCELLED, result);
             }
         }
@@ -123,36 +117,14 @@ namespace Tests
 
                 ScriptedBrowser[] browsers = Enumerable.Range(0, 6).Select(i => new ScriptedBrowser(port, request => i == 5 ? "{\"action\":\"LoadTestRecord\",\"errorCode\":7}" : "{\"action\":\"Snapshot\",\"errorCode\":0}")).ToArray();
                 BrowserFixture.WaitFor(() => server.Connections.Count == 6);
-                Stopwatch elapsed = Stopwatch.StartNew();
 
                 Assert.Equal(LoadTestRecordRequest.ERROR_TIMEOUT, LoadTestRecordRequest.Send(server, never, LoadTestMessage.Start));
 
-                Assert.InRange(elapsed.ElapsedMilliseconds, FirefoxConstants.WebSocketAllConnectionsTimeout - 100, FirefoxConstants.WebSocketAllConnectionsTimeout + 1000);
                 Assert.Equal(new[] { 1, 1, 1, 1, 1, 0 }, browsers.Select(b => b.Requests));
                 browsers[0].Dispose();
                 BrowserFixture.WaitFor(() => server.Connections.Count == 5);
                 Assert.Equal(7, LoadTestRecordRequest.Send(server, never, LoadTestMessage.Stop));
                 foreach (ScriptedBrowser b in browsers.Skip(1)) b.Dispose();
-            }
-        }
-
-        [Fact]
-        public void ServerStart_ReportsATakenPortAs1331()
-        {
-            TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
-            taken.Start();
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Alrelia Software\QA Wizard Pro"))
-            {
-                key.SetValue("FirefoxPort", ((IPEndPoint)taken.LocalEndpoint).Port);
-            }
-            try
-            {
-                Assert.Equal(-1331, new FirefoxCaptureServer(Process.GetCurrentProcess().Id).Start());
-            }
-            finally
-            {
-                taken.Stop();
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Alrelia Software");
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -23,33 +24,30 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void ServerMode_ListensOnTheRegistryPort_AnswersARequest_ExitsWhenTheMainApplicationEnds()
+        /// <summary>
+        /// Runs FirefoxCapture.exe with the arguments ({0}: a process that stands for the main
+        /// application) and the environment; it starts, serves the requests, then stops and exits 0
+        /// once that process ends.
+        /// </summary>
+        static void RunUntilTheMainApplicationEnds(string arguments, Dictionary<string, string> environment, Action<Process> requests)
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            SetValue("FirefoxPort", port);
             Process mainApplication = Process.Start("sleep", "60");
-            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(BrowserFixture.Bin, "FirefoxCapture.exe") + " " + mainApplication.Id + " ServerStarted")
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(BrowserFixture.Bin, "FirefoxCapture.exe") + " " + string.Format(arguments, mainApplication.Id))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
+            foreach (KeyValuePair<string, string> variable in environment)
+            {
+                start.EnvironmentVariables[variable.Key] = variable.Value;
+            }
             try
             {
                 using (Process server = Process.Start(start))
                 {
                     Assert.Equal("started 3", server.StandardOutput.ReadLine());
-                    using (WebSocketSharp.WebSocket socket = new WebSocketSharp.WebSocket("ws://localhost:" + port + FirefoxConstants.SNAPSHOT_WEBSOCKET_PATH))
-                    {
-                        socket.Connect();
-                        Assert.Equal(WebSocketSharp.WebSocketState.Open, socket.ReadyState);
-                    }
-                    server.StandardInput.WriteLine("IsNETControl 1");
-                    Assert.Equal("IsNETControl False", server.StandardOutput.ReadLine());
+                    requests(server);
 
                     mainApplication.Kill();
 
@@ -61,6 +59,56 @@ namespace Tests
             finally
             {
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Alrelia Software");
+            }
+        }
+
+        [Fact]
+        public void ServerMode_ListensOnTheRegistryPort_AnswersARequest_ExitsWhenTheMainApplicationEnds()
+        {
+            int port = BrowserFixture.FreePort();
+            SetValue("FirefoxPort", port);
+            RunUntilTheMainApplicationEnds("{0} ServerStarted", new Dictionary<string, string>(), server =>
+            {
+                using (WebSocketSharp.WebSocket socket = new WebSocketSharp.WebSocket("ws://localhost:" + port + FirefoxConstants.SNAPSHOT_WEBSOCKET_PATH))
+                {
+                    socket.Connect();
+                    Assert.Equal(WebSocketSharp.WebSocketState.Open, socket.ReadyState);
+                }
+                server.StandardInput.WriteLine("IsNETControl 1");
+                Assert.Equal("IsNETControl False", server.StandardOutput.ReadLine());
+            });
+        }
+
+        [Fact]
+        public void CoreTester_LaunchesTheBrowserWithAccessibility_HandsTheModuleOver_ExitsWhenTheMainApplicationEnds()
+        {
+            int port = BrowserFixture.FreePort();
+            SetValue("FirefoxPort", port);
+            string local = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string chrome = Path.Combine(local, "Google", "Chrome", "Application", "chrome.exe");
+            string table = Path.Combine(local, "windows");
+            string browserOutput = Path.Combine(local, "browser.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(chrome));
+            File.WriteAllText(table, string.Empty);
+            File.WriteAllText(chrome, "#!/bin/sh\necho \"$@\" > " + browserOutput + "\nexec mono " + Path.Combine(BrowserFixture.Bin, "FirefoxExtension.exe") + " " + port + " "
+                + Path.Combine(BrowserFixture.Bin, "page.xhtml") + " " + BrowserFixture.Window + " \"$@\" >> " + browserOutput + " 2>&1\n");
+            Process.Start("chmod", "+x " + chrome).WaitForExit();
+            try
+            {
+                RunUntilTheMainApplicationEnds("coreTester {0}", new Dictionary<string, string> { { "LOCALAPPDATA", local }, { "WIN32_WINDOWS", table } }, server =>
+                {
+                    BrowserFixture.WaitFor(() => File.Exists(browserOutput) && File.ReadAllText(browserOutput).Contains("connected"));
+                    Assert.Equal("--force-renderer-accessibility", File.ReadAllLines(browserOutput)[0]);
+                    server.StandardInput.WriteLine("IsNETControl " + BrowserFixture.Window);
+                    Assert.Equal("IsNETControl True", server.StandardOutput.ReadLine());
+                });
+            }
+            finally
+            {
+                foreach (string window in File.ReadAllLines(table))
+                {
+                    Process.GetProcessById(int.Parse(window.Split(' ')[1])).Kill();
+                }
             }
         }
 
@@ -85,6 +133,23 @@ namespace Tests
             }
             finally
             {
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Alrelia Software");
+            }
+        }
+
+        [Fact]
+        public void ServerStart_ReportsATakenPortAs1331()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            SetValue("FirefoxPort", ((IPEndPoint)taken.LocalEndpoint).Port);
+            try
+            {
+                Assert.Equal(-1331, new FirefoxCaptureServer(Process.GetCurrentProcess().Id).Start());
+            }
+            finally
+            {
+                taken.Stop();
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Alrelia Software");
             }
         }
