@@ -90,11 +90,16 @@ namespace Capture.WPF4
 						errorCode = commandInfo.ParseSetDateArgs(ref date);
 						if (errorCode == 0)
 						{
-							DateTime finalSelectedDate = date;
-							// When a date is already selected its time of day is kept, so SetDate
-							// changes only the calendar day. Example: 5 March parsed with 14:30:00
-							// selected gives 5 March 14:30:00.
-							if (datePicker.SelectedDate != null)
+							DateTime? finalSelectedDate = date;
+							// DateTime.MinValue (an empty argument) clears the selection. When a date
+							// is already selected its time of day is kept, so SetDate changes only the
+							// calendar day. Example: 5 March parsed with 14:30:00 selected gives
+							// 5 March 14:30:00.
+							if (date == DateTime.MinValue)
+							{
+								finalSelectedDate = null;
+							}
+							else if (datePicker.SelectedDate != null)
 							{
 								finalSelectedDate = MergeDateTime(date, datePicker.SelectedDate.Value);
 							}
@@ -125,7 +130,8 @@ namespace Capture.WPF4
 
 		/// <summary>
 		/// Takes the year, month and day from the first argument and the time of day from the
-		/// second, using the current culture's calendar.
+		/// second. DateTime's Year, Month and Day are Gregorian, so they are read back in that calendar
+		/// whatever the current culture's calendar is.
 		/// </summary>
 		private DateTime MergeDateTime(DateTime date, DateTime time)
 		{
@@ -136,13 +142,12 @@ namespace Capture.WPF4
 				time.Hour,
 				time.Minute,
 				time.Second,
-				time.Millisecond,
-				System.Globalization.CultureInfo.CurrentCulture.Calendar
+				time.Millisecond
 				);
 			return merged;
 		}
 
-		private int SetSelectedDate(DatePicker datePicker, DateTime selectedDate, int rangeErrorCode, int unknownErrorCode)
+		private int SetSelectedDate(DatePicker datePicker, DateTime? selectedDate, int rangeErrorCode, int unknownErrorCode)
 		{
 			int errorCode = 0;
 			try

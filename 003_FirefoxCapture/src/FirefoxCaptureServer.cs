@@ -275,8 +275,9 @@ namespace FirefoxCapture
                                                         }
                                                         catch (Exception e)
                                                         {
+                                                            // Not rethrown: unhandled on this thread it would end
+                                                            // the process. The loop below ends instead.
                                                             processAMessageException = e;
-                                                            throw;
                                                         }
                                                     };
                                                     try
@@ -299,12 +300,11 @@ namespace FirefoxCapture
                                                             {
                                                             this.processAMessageThread = null;
                                                             }
-                                                        // The worker's exception is rethrown on this thread,
-                                                        // which ends the loop and the server thread. A
-                                                        // ThreadAbortException is not rethrown.
+                                                        // The worker's exception ends the loop and the server
+                                                        // thread; a ThreadAbortException does not.
                                                         if ((processAMessageException != null) && ((processAMessageException is ThreadAbortException) == false))
                                                             {
-                                                            throw processAMessageException;
+                                                            processMessages = false;
                                                             }
                                                         }
                                                     }
@@ -388,8 +388,8 @@ namespace FirefoxCapture
 
         /// <summary>
         /// Sets mainAppExitedEvent when the main application's process ends, and also when it had
-        /// already ended. Any exception, such as an unknown process id, is swallowed and the event
-        /// is not set.
+        /// already ended, so that GetProcessById no longer finds it. Any other exception is
+        /// swallowed and the event is not set.
         /// </summary>
         private void WaitForMainAppToExit()
             {
@@ -416,6 +416,10 @@ namespace FirefoxCapture
                             }
                         }
                     }
+                }
+            catch (ArgumentException)
+                {
+                mainAppExitedEvent.Set();
                 }
             catch (Exception)
                 {
