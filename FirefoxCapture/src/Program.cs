@@ -12,19 +12,19 @@ namespace FirefoxCapture
             // This version runs the server in the main application process to help with debugging
             if( args.Length == 2 && args[ 0 ] == "coreTester" )
             {
-                // int.Parse throws on a non-numeric port, ending the process with an unhandled
-                // exception.
-                int port = int.Parse( args[ 1 ] );
-                FirefoxCaptureServer wscoreTester = new FirefoxCaptureServer( port );
+                // int.Parse throws on a non-numeric process id, ending the process with an
+                // unhandled exception.
+                int mainAppProcessId = int.Parse( args[ 1 ] );
+                FirefoxCaptureServer wscoreTester = new FirefoxCaptureServer( mainAppProcessId );
                 returnValue = wscoreTester.Start();
                 FirefoxCaptureForm.RunChrome();
                 wscoreTester.WaitForServerToShutDown();
             }
             else if( args.Length == 2 )
             {
-                int port = int.Parse( args[ 0 ] );
+                int mainAppProcessId = int.Parse( args[ 0 ] );
                 string createdWebSocketServerEvent = args[ 1 ];
-                FirefoxCaptureServer captureFirefoxServer = new FirefoxCaptureServer( port );
+                FirefoxCaptureServer captureFirefoxServer = new FirefoxCaptureServer( mainAppProcessId );
                 returnValue = captureFirefoxServer.Start();
                 // The caller is signalled only after a successful Start, so a failure shows as the
                 // named event never being set and a non-zero exit code.

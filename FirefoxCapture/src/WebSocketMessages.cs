@@ -155,14 +155,14 @@ namespace FirefoxCapture
 
             // A MozillaWindowClass popup is tried first; the drop-shadow class is searched only
             // when the first yields nothing, so at most one popup is reported.
-            string popupJSONArray = FindPopup( wsServer, "MozillaWindowClass" );
-            if (string.IsNullOrEmpty( popupJSONArray ))
+            string popupJSON = FindPopup( wsServer, "MozillaWindowClass" );
+            if (string.IsNullOrEmpty( popupJSON ))
             {
-                popupJSONArray = FindPopup( wsServer, "MozillaDropShadowWindowClass" );
+                popupJSON = FindPopup( wsServer, "MozillaDropShadowWindowClass" );
             }
-            if (!string.IsNullOrEmpty( popupJSONArray ))
+            if (!string.IsNullOrEmpty( popupJSON ))
             {
-                actionParams[ 11 ] = popupJSONArray;
+                actionParams[ 11 ] = popupJSON;
             }
             actionParams[ 12 ] = firefoxWindow.HasFocus;
             // Hand-built JSON array. An empty applet list gives "[]"; two applets give "[{...},

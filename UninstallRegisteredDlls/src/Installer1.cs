@@ -82,14 +82,14 @@ namespace UninstallRegisteredDlls
             RegisterDllWithRegAsm20(x86dnetCapture2DllPath);
 
             // The hook timeout is written for the current user only.
-            using (RegistryKey remote64 = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true))
+            using (RegistryKey desktopKey = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true))
             {
                 // A missing value reads as 0. Any existing non-zero timeout is left unchanged.
-                int hookTimeout = (int)remote64.GetValue("LowLevelHooksTimeout", 0);
+                int hookTimeout = (int)desktopKey.GetValue("LowLevelHooksTimeout", 0);
                 if (hookTimeout == 0)
                 {
                     // The value is in milliseconds, so 20000 is 20 seconds.
-                    remote64.SetValue("LowLevelHooksTimeout", 20000);
+                    desktopKey.SetValue("LowLevelHooksTimeout", 20000);
                 }
             }
         }
