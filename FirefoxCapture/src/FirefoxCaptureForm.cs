@@ -17,7 +17,7 @@ namespace FirefoxCapture
         /// This server uses the fixed port 8182 with the SSL flag set and the same path as the
         /// capture server. It ignores the registry port and SSL settings.
         /// </summary>
-        MagnetoServer<FirefoxCaptureModuleConnection> server = new MagnetoServer<FirefoxCaptureModuleConnection>(true, 8182, "/FirefoxCapture", (Action<FirefoxCaptureModuleConnection> action) => { return new FirefoxCaptureModuleConnection(action); });
+        MagnetoServer<FirefoxCaptureModuleConnection> server = new MagnetoServer<FirefoxCaptureModuleConnection>(true, FirefoxCaptureServer.DEFAULTWEBSOCKETSERVERPORT, "/FirefoxCapture", (Action<FirefoxCaptureModuleConnection> action) => { return new FirefoxCaptureModuleConnection(action); });
 
         public FirefoxCaptureForm()
             {

@@ -29,7 +29,7 @@ namespace FirefoxCapture
         /// <summary>
         /// Used when the registry value is missing, is not an integer, or cannot be read.
         /// </summary>
-        private const int DEFAULTWEBSOCKETSERVERPORT = 8182;
+        public const int DEFAULTWEBSOCKETSERVERPORT = 8182;
         private const string QAWIZARDKEY = @"Software\Alrelia Software\QA Wizard Pro\";
         private const string SSLVALUENAME = "FirefoxSSL";
         private const string FIREFOXPORT = "FirefoxPort";
