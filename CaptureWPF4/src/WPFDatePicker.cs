@@ -43,10 +43,6 @@ namespace Capture.WPF4
 				{
 					date = datePicker.SelectedDate.Value.ToShortDateString();
 					time = datePicker.SelectedDate.Value.ToLongTimeString();
-					// The string result is discarded, so this has no effect on the captured
-					// properties.
-					DateTime selectedDate = datePicker.SelectedDate.Value;
-					selectedDate.ToString();
 				}
 				text = datePicker.Text;
 
